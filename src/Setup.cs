@@ -8,7 +8,10 @@ using System.Windows.Forms;
 
 static class Setup
 {
-    const string Origin = "https://downloads.example", RuntimeUrl = "https://github.com/electron/electron/releases/download/v45.7.0/electron-v45.7.0-win32-x64.zip", RuntimeHash = "911cf1d9f6f0af55971f53a3e316b5c22706eaba6c54095f976446932c3cfd82";
+    // Settings point the downloads at a stand-in where these hosts can't be reached. The digest
+    // gets none, so the checksum check stays in force.
+    static readonly string Origin = Environment.GetEnvironmentVariable("FENTETEC_ORIGIN") ?? "https://downloads.example", RuntimeUrl = Environment.GetEnvironmentVariable("FENTETEC_RUNTIME_URL") ?? "https://github.com/electron/electron/releases/download/v45.7.0/electron-v45.7.0-win32-x64.zip";
+    const string RuntimeHash = "911cf1d9f6f0af55971f53a3e316b5c22706eaba6c54095f976446932c3cfd82";
     [STAThread]
     static int Main(string[] args)
     {
