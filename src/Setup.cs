@@ -46,11 +46,11 @@ static class Setup
             // If this version is already installed, it is kept and launched, and the new staging
             // copy is deleted in finally.
             if (!Directory.Exists(install)) Directory.Move(staging, install);
-            string executable = Path.Combine(install, "electron.exe"), desktop = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
+            string executable = Path.Combine(install, "electron.exe"), startMenu = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
             // The Start-menu entry is an Internet shortcut whose URL is the file URI of
             // electron.exe.
             string shortcut = "[InternetShortcut]\r\nURL=" + new Uri(executable).AbsoluteUri + "\r\nIconFile=" + executable + "\r\nIconIndex=0\r\n";
-            File.WriteAllText(Path.Combine(desktop, "Fentetec Browser.url"), shortcut);
+            File.WriteAllText(Path.Combine(startMenu, "Fentetec Browser.url"), shortcut);
             if (Array.IndexOf(args, "--no-launch") < 0)
             {
                 ProcessStartInfo start = new ProcessStartInfo(executable);
